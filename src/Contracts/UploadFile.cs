@@ -41,7 +41,7 @@ namespace asyncuploader.Contracts
                     {
                         using (Stream fs = new FileStream(LocalFullPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            Hashtable info;
+                            System.util.INullValueDictionary<string, string> info;
                             // A file that iTextSharp cannot parse gives a null info table rather
                             // than an error, so it also falls back to the file name.
                             try
