@@ -528,7 +528,7 @@ namespace asyncuploader
             // The file's folder is made relative to the input root and URL-decoded, so the
             // processed tree mirrors the input tree even for names with spaces or other escaped
             // characters.
-            var newFolderPath = Path.Combine(Config.ProcessedFolderPath, HttpUtility.UrlDecode(new Uri(Config.InputFolderPath).MakeRelativeUri(new Uri(file.LocalFolderPath)).ToString()).Replace('/', '\\'));
+            var newFolderPath = Path.Combine(Config.ProcessedFolderPath, HttpUtility.UrlDecode(new Uri(Config.InputFolderPath + "/").MakeRelativeUri(new Uri(file.LocalFolderPath + "/")).ToString()).Replace('/', '\\'));
             Directory.CreateDirectory(newFolderPath);
             var newFilePath = Path.Combine(newFolderPath, file.Filename);
             // An existing file at the target is deleted first because File.Move will not
