@@ -67,11 +67,7 @@ namespace Vitrium.ppdf.Client
         /// </summary>
         public async Task<HttpResponseMessage> DownloadPdf(RequestContext context, string url, Stream stream)
         {
-            var response = await _http.SendAsync(NewRequest(context, HttpMethod.Get, url, null));
-            if (response.StatusCode == HttpStatusCode.Unauthorized)
-            {
-                throw new UnauthorizedAccessException(await response.Content.ReadAsStringAsync());
-            }
+            var response = await SendAuthorized(context, HttpMethod.Get, url, null);
             if (response.IsSuccessStatusCode)
             {
                 await response.Content.CopyToAsync(stream);
@@ -81,7 +77,11 @@ namespace Vitrium.ppdf.Client
 
         private static HttpContent Json(object value) => new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
 
-        private static HttpRequestMessage NewRequest(RequestContext context, HttpMethod method, string url, HttpContent content)
+        /// <summary>
+        /// Sends the request with the session's tokens; a 401 answer throws
+        /// UnauthorizedAccessException with the server's message.
+        /// </summary>
+        private async Task<HttpResponseMessage> SendAuthorized(RequestContext context, HttpMethod method, string url, HttpContent content)
         {
             var request = new HttpRequestMessage(method, url) { Content = content };
             if (context != null)
@@ -89,22 +89,22 @@ namespace Vitrium.ppdf.Client
                 request.Headers.Add(AccountTokenHeader, context.AccountToken.ToString());
                 request.Headers.Add(SessionTokenHeader, context.SessionToken);
             }
-            return request;
+            var response = await _http.SendAsync(request);
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                throw new UnauthorizedAccessException(await response.Content.ReadAsStringAsync());
+            }
+            return response;
         }
 
         /// <summary>
-        /// A 401 answer throws UnauthorizedAccessException, any other failure HttpRequestException,
-        /// each with the server's message.
+        /// Any failure but a 401 throws HttpRequestException with the server's message.
         /// </summary>
         private async Task<T> Send<T>(RequestContext context, HttpMethod method, string url, HttpContent content = null)
         {
-            using (var response = await _http.SendAsync(NewRequest(context, method, url, content)))
+            using (var response = await SendAuthorized(context, method, url, content))
             {
                 var body = await response.Content.ReadAsStringAsync();
-                if (response.StatusCode == HttpStatusCode.Unauthorized)
-                {
-                    throw new UnauthorizedAccessException(body);
-                }
                 if (!response.IsSuccessStatusCode)
                 {
                     throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}");
