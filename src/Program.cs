@@ -453,8 +453,8 @@ namespace asyncuploader
                 catch (UnauthorizedAccessException)
                 {
                     // An expired session is renewed by logging in again and the same page is
-                    // fetched on the next pass; a failed login ends paging with whatever was
-                    // collected.
+                    // fetched on the next pass, the first page too; a failed login ends paging
+                    // with whatever was collected.
                     retrieveFailed = !(await TryVitriumLogin());
                 }
                 catch
@@ -474,7 +474,7 @@ namespace asyncuploader
                     pageNum++;
                     versionPage = null;
                 }
-            } while (!retrieveFailed && retrievedCount < totalCount);
+            } while (!retrieveFailed && (retrievedCount == 0 || retrievedCount < totalCount));
 
             return versionList;
         }
