@@ -304,6 +304,12 @@ namespace asyncuploader
                     // result info.
                     if (folder.Id != null)
                     {
+                        // Without a Document policy nothing is sent, and the file reads as an
+                        // upload failure.
+                        if (Config.ContentPolicyId == Guid.Empty)
+                        {
+                            throw new InvalidOperationException("No Document Content Setting was found in Vitrium; Document content is not uploaded.");
+                        }
                         file.VitriumInfo = new VitriumVersionSimple(await _client.UploadOrUpdatePDFTrueAsync(_session, file.LocalFullPath, file.Filename, Config.ContentPolicyId, folder.Id.Value, file.FileTitle));
                     }
                     _log.DebugFormat("Successfully uploaded {0} ...", file.LocalFullPath);

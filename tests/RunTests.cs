@@ -180,7 +180,7 @@ namespace asyncuploader.Tests
                 Assert.Contains("  content.policy.id (d0c00000-0000-4000-8000-000000000001) in configuration file is invalid and no Document Content Setting was found in Vitrium. Document content will not be uploaded.", output);
                 Assert.Contains("***ERROR UPLOADING " + run.Folder["in/a.pdf"], output);
                 Assert.Contains("***ERROR UPLOADING " + run.Folder["in/b.pdf"], output);
-                Assert.Contains("\"Fail\",\"Fail\",\"Upload failed: System.Net.Http.HttpRequestException: 400 Bad Request: Content policy 00000000-0000-0000-0000-000000000000 not found.", run.Row("a.pdf"));
+                Assert.Contains("\"Fail\",\"Fail\",\"Upload failed: System.InvalidOperationException: No Document Content Setting was found in Vitrium; Document content is not uploaded.", run.Row("a.pdf"));
                 Assert.True(File.Exists(run.Folder["in/b.pdf"]));
             }
         }
