@@ -86,19 +86,19 @@ namespace asyncuploader
         /// throws FormatException when a value is present but not a GUID, so a typo fails at load
         /// time rather than being silently treated as unset.
         /// </summary>
-        private static Guid ParseGuid(string id, PropertiesParser parser, bool throwWhenNotPresent = false, Guid? defaultValue = null)
+        private static Guid ParseGuid(string key, PropertiesParser parser, bool throwWhenNotPresent = false, Guid? defaultValue = null)
         {
-            string guidString = parser.GetValue(id, default(string), null, throwWhenNotPresent);
+            string guidString = parser.GetValue(key, default(string), null, throwWhenNotPresent);
             if (String.IsNullOrEmpty(guidString)) {
                 return defaultValue ?? Guid.Empty;
             }
 
-            Guid index;
-            if (!Guid.TryParse(guidString, out index))
+            Guid guid;
+            if (!Guid.TryParse(guidString, out guid))
             {
-                throw new FormatException(id + " in the config file (" + guidString + ") is not a proper GUID.");
+                throw new FormatException(key + " in the config file (" + guidString + ") is not a proper GUID.");
             }
-            return index;
+            return guid;
         }
 
         private static string TrimTrailingFolderSeparator(string path)
