@@ -575,9 +575,9 @@ namespace asyncuploader
                 streamWriter.WriteLine(header);
                 foreach (var folder in folders.Where(f => f.Files.Any()))
                 {
-                    foreach (var x in folder.Files)
+                    foreach (var uploadFile in folder.Files)
                     {
-                        streamWriter.WriteLine("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}", CleanForCsv(x.VitriumInfo.DocCode), CleanForCsv(x.VitriumInfo.DocId.ToString()), CleanForCsv(x.VitriumInfo.VersionId.ToString()), CleanForCsv(folder.VitriumFolderPath), CleanForCsv(folder.Id.HasValue ? folder.Id.Value.ToString() : string.Empty), CleanForCsv(x.VitriumInfo.Filename), CleanForCsv(x.VitriumInfo.Title), CleanForCsv(x.LocalFullPath), CleanForCsv(x.VitriumInfo.WvUrl), CleanForCsv(x.UploadFailed ? "Fail" : "Success"), CleanForCsv(x.WaitingForResultInterrupted ? "Unknown" : (x.ProcessedSuccessfully ? (x.VitriumInfo.Updated ? "Updated" : "Added") : "Fail")), CleanForCsv(x.VitriumInfo.ErrorMessage));
+                        streamWriter.WriteLine("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11}", CleanForCsv(uploadFile.VitriumInfo.DocCode), CleanForCsv(uploadFile.VitriumInfo.DocId.ToString()), CleanForCsv(uploadFile.VitriumInfo.VersionId.ToString()), CleanForCsv(folder.VitriumFolderPath), CleanForCsv(folder.Id.HasValue ? folder.Id.Value.ToString() : string.Empty), CleanForCsv(uploadFile.VitriumInfo.Filename), CleanForCsv(uploadFile.VitriumInfo.Title), CleanForCsv(uploadFile.LocalFullPath), CleanForCsv(uploadFile.VitriumInfo.WvUrl), CleanForCsv(uploadFile.UploadFailed ? "Fail" : "Success"), CleanForCsv(uploadFile.WaitingForResultInterrupted ? "Unknown" : (uploadFile.ProcessedSuccessfully ? (uploadFile.VitriumInfo.Updated ? "Updated" : "Added") : "Fail")), CleanForCsv(uploadFile.VitriumInfo.ErrorMessage));
                     }
                 }
             }
