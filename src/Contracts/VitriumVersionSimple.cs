@@ -85,9 +85,9 @@ namespace asyncuploader.Contracts
             if (progressNegative.Any())
             {
                 // At least one step failed => total progress is negative
-                Progress = progressNegative.Sum(ft => ft.Value.Progress); // Sum of negative numbers is negative
+                Progress = progressNegative.Sum(pi => pi.Value.Progress); // Sum of negative numbers is negative
                 // Lists each failed step on its own line as "step: message".
-                ErrorMessage = string.Join(Environment.NewLine, progressNegative.Select(ft => $"{ft.Key}: {ft.Value.Message}"));
+                ErrorMessage = string.Join(Environment.NewLine, progressNegative.Select(pi => $"{pi.Key}: {pi.Value.Message}"));
                 return;
             }
 
