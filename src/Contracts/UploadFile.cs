@@ -90,7 +90,7 @@ namespace asyncuploader.Contracts
         /// </summary>
         public string LocalFullPath => Path.Combine(LocalFolderPath, Filename);
 
-        #region Constraints
+        #region Constructors
         public UploadFile()
         {
             LocalFolderPath = null;

@@ -51,7 +51,7 @@ namespace asyncuploader.Contracts
 
         public string VitriumFolderPath { get; set; }
 
-        #region Constraints
+        #region Constructors
         public UploadFolder()
         {
             LocalPath = null;

@@ -51,7 +51,7 @@ namespace asyncuploader.Contracts
         /// </summary>
         public bool Updated { get; set; }
 
-        #region Constraints
+        #region Constructors
         public VitriumVersionSimple() { }
 
         public VitriumVersionSimple(Vitrium.ppdf.Contracts.Version version)
