@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 
 namespace asyncuploader.Contracts
@@ -52,7 +51,7 @@ namespace asyncuploader.Contracts
                             {
                                 info = null;
                             }
-                            string title = info != null ? info["Title"]?.ToString() : null;
+                            string title = info != null ? info["Title"] : null;
                             if (!string.IsNullOrEmpty(title))
                             {
                                 // Titles are cut to at most 200 characters; a 250-character title
