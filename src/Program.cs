@@ -93,7 +93,7 @@ namespace asyncuploader
             }
             catch (ConfigurationErrorsException ex)
             {
-                PrintFatalException(ex, $"A required configuration value is missing: ");
+                PrintFatalException(ex, "A required configuration value is missing: ");
                 return false;
             }
             catch (Exception ex)
@@ -478,7 +478,6 @@ namespace asyncuploader
                     // stops once 500 times the page count reaches TotalRecords.
                     retrievedCount += 500;
                     pageNum++;
-                    versionPage = null;
                 }
             } while (!retrieveFailed && (retrievedCount == 0 || retrievedCount < totalCount));
 
